@@ -31,7 +31,8 @@ public class HelperJobTests {
         using (StandIns desktop = new StandIns()) {
             Process helper = desktop.Attached();
             Assert.Equal("captured", StandIns.Send(helper, "snapshot"));
-            Assert.Equal("1 255", desktop.Window("Static")[10] + " " + desktop.Window("Static")[11]);
+            String[] surface = desktop.Window("Static");
+            Assert.Equal("1 255", surface[10] + " " + surface[11]);
             Assert.Equal("configured", StandIns.Send(helper, "configure:800:600:100"));
             Assert.Equal("bounds=240,160,800,600", StandIns.Send(helper, "bounds"));
             Assert.Null(desktop.Window("Static"));
