@@ -5,12 +5,17 @@ using Xunit;
 
 public class HelperJobTests {
     [Fact]
-    public void AttachHidesTheFrame() {
+    public void AttachHidesTheFrameAndRestoreKeepsItShown() {
         using (StandIns desktop = new StandIns()) {
             Process helper = desktop.Attached();
             String[] panel = desktop.Window("OWL.Dock");
             Assert.Equal(0, Convert.ToInt32(panel[8], 16) & 0x00c40000);
             Assert.Equal(0, Convert.ToInt32(panel[9], 16) & 0x00020301);
+            Assert.Equal("caption=False", StandIns.Send(helper, "state"));
+            Assert.Equal("restored", StandIns.Send(helper, "restore"));
+            System.Threading.Thread.Sleep(200);
+            Assert.Equal("caption=True", StandIns.Send(helper, "state"));
+            Assert.Equal("folded", StandIns.Send(helper, "fold"));
             Assert.Equal("caption=False", StandIns.Send(helper, "state"));
         }
     }

@@ -118,6 +118,7 @@ public sealed class ProcessBarWindow : IDisposable {
     IntPtr originalRegion;
     Boolean regionTouched;
     Boolean changed;
+    Boolean restored;
     volatile Boolean disposed;
     readonly Object frameLock = new Object();
     readonly ManualResetEvent frameGuardStop = new ManualResetEvent(false);
@@ -283,6 +284,7 @@ public sealed class ProcessBarWindow : IDisposable {
     public void Fold(Boolean folded) {
         lock (frameLock) {
             Validate();
+            restored = !folded;
             Int32 style = GetWindowLong(root, StyleIndex);
             Int32 next = FrameStyle(style, originalFrame, folded);
             Int32 extended = GetWindowLong(root, -20);
@@ -309,8 +311,9 @@ public sealed class ProcessBarWindow : IDisposable {
     }
 
     /// <summary>
-    /// The host may add the caption back, so a background thread reapplies Fold(true) every 50 ms.
-    /// It stops on dispose or after the first failure, such as the panel going away.
+    /// The host may add the caption back, so a background thread reapplies Fold(true) every 50 ms,
+    /// except while the frame is restored, until the next fold. It stops on dispose or after the
+    /// first failure, such as the panel going away.
     /// </summary>
     public void KeepFrameHidden() {
         Fold(true);
@@ -318,7 +321,7 @@ public sealed class ProcessBarWindow : IDisposable {
         frameGuard = new Thread(delegate() {
             while (!frameGuardStop.WaitOne(50)) {
                 if (disposed) return;
-                try { Fold(true); } catch { break; }
+                try { lock (frameLock) { if (!restored) Fold(true); } } catch { break; }
             }
         });
         frameGuard.IsBackground = true;
