@@ -1,7 +1,7 @@
 /* Stand-in for Illustrator and its CEPHtmlEngine renderer, built from this one file under both
    names, since the helper checks process names. "Illustrator EXTENSION_ID" makes a floating panel
    (class OWL.Dock) and its content window through the Windows stand-in, starts CEPHtmlEngine from
-   its own folder for that content window, prints the renderer's pid and, at the end of its stdin,
+   its own folder for that content window, prints the renderer's pid once it runs and, at the end of its stdin,
    ends and reaps the renderer and destroys its windows. "CEPHtmlEngine" waits until it is ended. */
 #include <signal.h>
 #include <stdio.h>
@@ -27,7 +27,7 @@ int main(int argc, char **argv) {
     snprintf(extension, sizeof extension, "--params_extensionid=%s", argv[1]);
     snprintf(window, sizeof window, "--params_windowid=%ld", (long)content);
     snprintf(server, sizeof server, "--params_serverid=%d", (int)getpid());
-    pid_t renderer = fork();
+    pid_t renderer = vfork();
     if (renderer == 0) { execl(engine, engine, extension, window, server, (char *)NULL); _exit(127); }
     printf("%d\n", (int)renderer);
     fflush(stdout);
