@@ -28,6 +28,8 @@ public class HelperJobTests {
             Assert.Equal("bounds=240,160,400,100", StandIns.Send(helper, "bounds"));
             Assert.Equal("12,0,388,100,0,0+0,12,12,88,0,0+388,12,400,88,0,0", desktop.Window("OWL.Dock")[12]);
             Assert.Equal(new[] { helper.Id.ToString(), "240", "160", "640", "260", "1" }, desktop.Window("Static").Where((field, index) => index == 1 || index >= 4 && index <= 7 || index == 10));
+            Assert.Equal("sized", StandIns.Send(helper, "size:600:120"));
+            Assert.Equal("840 280", String.Join(" ", desktop.Window("Static").Skip(6).Take(2)));
         }
     }
 

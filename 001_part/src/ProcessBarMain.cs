@@ -367,15 +367,14 @@ public sealed class ProcessBarWindow : IDisposable {
             if (SetWindowRgn(root, region, true) == 0) { DeleteObject(region); throw new InvalidOperationException("Cannot apply Bar corners"); }
             shaped = true;
             regionTouched = true;
-            // If the smooth-corner helper cannot be created, the region is cleared so no
-            // half-shaped state is left behind.
-            if (smoothCorners == null) {
-                try { smoothCorners = new SmoothBarCorners(root, height); }
-                catch {
-                    SetWindowRgn(root, IntPtr.Zero, true);
-                    shaped = false;
-                    throw;
-                }
+            // The smooth-corner helper is made anew for this size. If it cannot be created, the
+            // region is cleared so no half-shaped state is left behind.
+            if (smoothCorners != null) { smoothCorners.Dispose(); smoothCorners = null; }
+            try { smoothCorners = new SmoothBarCorners(root, height); }
+            catch {
+                SetWindowRgn(root, IntPtr.Zero, true);
+                shaped = false;
+                throw;
             }
         }
         else if (shaped) {
