@@ -2,7 +2,8 @@
    names, since the helper checks process names. "Illustrator EXTENSION_ID" makes a floating panel
    (class OWL.Dock) and its content window through the Windows stand-in, starts CEPHtmlEngine from
    its own folder for that content window, prints the renderer's pid once it runs and, at the end of
-   its stdin, ends and reaps the renderer and destroys its windows. "CEPHtmlEngine" waits until it is ended. */
+   its stdin, ends and reaps the renderer and destroys its windows. "CEPHtmlEngine" waits until it
+   is ended. */
 #include <signal.h>
 #include <stdio.h>
 #include <string.h>
