@@ -1,5 +1,5 @@
-/* Stand-in for the Windows API (kernel32, ntdll, user32, gdi32) that the helper in 001_part calls,
-   for machines without Windows. It exports exactly the functions that 001_part/src declares, under
+/* Stand-in for the Windows API (kernel32, ntdll, user32, gdi32) that the helper in ProcessBar calls,
+   for machines without Windows. It exports exactly the functions that ProcessBar/src declares, under
    their Windows names, and does what those calls do on one plain text file, the desktop, named by
    WIN32_DESKTOP and shared by every process under flock. One line a window:
      HANDLE PID PARENT CLASS LEFT TOP RIGHT BOTTOM STYLE EXSTYLE SHOWN ALPHA REGION
