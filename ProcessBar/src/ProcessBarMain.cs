@@ -142,7 +142,7 @@ public sealed class ProcessBarWindow : IDisposable {
             NtQueryInformationProcess(handle, 60, IntPtr.Zero, 0, out needed);
             // Bounds the allocation: below 16 bytes not even the UNICODE_STRING header fits, and
             // 262144 bytes caps a hostile or corrupt size.
-            if (needed < UInt32.Parse("16") || needed > UInt32.Parse("262144")) throw new InvalidOperationException("Invalid renderer command line");
+            if (needed < 16 || needed > 262144) throw new InvalidOperationException("Invalid renderer command line");
             buffer = Marshal.AllocHGlobal((Int32)needed);
             UInt32 capacity = needed;
             if (NtQueryInformationProcess(handle, 60, buffer, capacity, out needed) != 0) throw new InvalidOperationException("Cannot identify renderer");
