@@ -21,8 +21,7 @@ internal static class Uninstall {
                 // the removal step deletes; the GUID keeps parallel runs from colliding.
                 string temp = Path.Combine(Path.GetTempPath(), "qualenix-uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
                 File.Copy(Application.ExecutablePath, temp);
-                var si = new ProcessStartInfo(temp, "--remove " + Process.GetCurrentProcess().Id) { UseShellExecute = false };
-                Process.Start(si);
+                Process.Start(new ProcessStartInfo(temp, "--remove " + Process.GetCurrentProcess().Id) { UseShellExecute = false });
                 return 0;
             }
             if (args.Length != 2 || args[0] != "--remove") return 1;
